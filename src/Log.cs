@@ -1,7 +1,6 @@
 namespace SelraFen.RemoteAgent;
 
-// One line per call, to stderr and appended to agent.log beside the program, so a session can
-// still be followed on the computer after it ended.
+// One line per call, to stderr and to agent.log beside the program, which outlives the session.
 public static class Log
 {
     private static readonly object _lock = new();

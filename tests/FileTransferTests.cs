@@ -4,8 +4,7 @@ using System.Text.Json;
 
 namespace SelraFen.RemoteAgent.Tests;
 
-// FileTransfer as HelperSession joins it: the operator's messages in through OnText and OnBinary,
-// replies and frames out through the constructor's delegates, in a folder of its own.
+// FileTransfer as HelperSession joins it, through OnText, OnBinary and its delegates.
 public sealed class FileTransferTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory().FullName;

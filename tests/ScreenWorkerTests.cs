@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
 
 namespace SelraFen.RemoteAgent.Tests;
 
@@ -28,10 +29,21 @@ public sealed class ScreenWorkerTests
         Assert.Empty(held);
     }
 
+    // The desktop stand-in writes each input event to stderr, which is caught in a file here.
     [Fact]
-    public void Input_WithBadJson_IsDropped()
+    public void Input_ReachesTheDesktop_AndBadJsonIsDropped()
     {
         using var worker = new ScreenWorker(() => 0, _ => { });
+        var log = Path.GetTempFileName();
+        var stderr = dup(2);
+        dup2(open(log, 1), 2);
         worker.Input("{not json");
+        worker.Input("""{"t":"up","button":1}""");
+        dup2(stderr, 2);
+        Assert.Contains("[desktop] button right up\n", File.ReadAllText(log));
     }
+
+    [DllImport("libc")] private static extern int dup(int fd);
+    [DllImport("libc")] private static extern int dup2(int fd, int to);
+    [DllImport("libc")] private static extern int open(string path, int flags);
 }

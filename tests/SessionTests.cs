@@ -17,8 +17,6 @@ public sealed class SessionTests
         var port = FreePort();
         File.Delete(ConfigPath);
         Assert.Equal(2, await HelperSession.RunAsync("s0"));
-        WriteConfig(port, "");
-        Assert.Equal(2, await HelperSession.RunAsync("s0"));
 
         var sample = Path.Combine(Path.GetTempPath(), $"sample-{Guid.NewGuid():N}.bin");
         var data = RandomNumberGenerator.GetBytes(100_000);

@@ -61,7 +61,6 @@ public sealed class Hub(HubSettings settings, TextReader input, TextWriter outpu
                 try { await ws.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "refused", default); } catch (WebSocketException) { }
                 continue;
             }
-            _out.WriteLine($"Session {Str(root, "sessionId")} of device {settings.DeviceId}");
             await SessionAsync(ws);
             return;
         }

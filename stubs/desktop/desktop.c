@@ -32,10 +32,8 @@ static void put_utf16(const uint16_t *s, int n) {
     }
 }
 
-/* winmm */
 uint32_t timeBeginPeriod(uint32_t period) { return 0; }
 
-/* user32 */
 int32_t SetProcessDPIAware(void) { return 1; }
 int32_t GetSystemMetrics(int32_t index) { return index == 0 ? WIDTH : index == 1 ? HEIGHT : 0; }
 uintptr_t GetDC(uintptr_t window) { return 1; }
@@ -104,7 +102,6 @@ int32_t DestroyWindow(uintptr_t window) {
     return 1;
 }
 
-/* gdi32 */
 uintptr_t CreateCompatibleDC(uintptr_t dc) { return 1; }
 uintptr_t CreateCompatibleBitmap(uintptr_t dc, int32_t width, int32_t height) { return 1; }
 uintptr_t SelectObject(uintptr_t dc, uintptr_t obj) { return 1; }
