@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using SIPSorcery.Net;
 
 namespace SelraFen.Stubs;
@@ -144,7 +145,7 @@ public sealed class Hub(HubSettings settings, TextReader input, TextWriter outpu
 
     private void OnFileText(string text)
     {
-        _out.WriteLine("file: " + text);
+        _out.WriteLine("file: " + Regex.Unescape(text));
         using var doc = JsonDocument.Parse(text);
         var t = Str(doc.RootElement, "t");
         if (t == "gethead")
