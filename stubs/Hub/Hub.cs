@@ -1,6 +1,6 @@
-// Stand-in for the Hub, the company's signalling server, and the operator's console at its far
-// end, which are not on these machines: it serves the agent at ws://127.0.0.1:<port>/agent/session,
-// answers its offer through the SIPSorcery stand-in and takes operator commands one a line.
+// Stand-in for the Hub, the company's signalling server, and the operator's console: it serves
+// the agent at ws://127.0.0.1:<port>/agent/session, answers its offer through the SIPSorcery
+// stand-in and takes operator commands one a line.
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.WebSockets;

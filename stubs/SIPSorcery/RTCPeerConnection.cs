@@ -1,6 +1,6 @@
-// Stand-in for the WebRTC library SIPSorcery, which no registry here serves: the members that the
-// agent and the Hub stand-in call. No ICE, DTLS or SCTP: one loopback TCP connection carries the
-// data channels, a message framed as channel:u16 | protocol:u8 | length:i32 | payload.
+// Stand-in for the WebRTC library SIPSorcery: the members that the agent and the Hub stand-in
+// call. No ICE, DTLS or SCTP: one loopback TCP connection carries the data channels, a message
+// framed as channel:u16 | protocol:u8 | length:i32 | payload.
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
