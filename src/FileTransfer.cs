@@ -308,7 +308,8 @@ public sealed class FileTransfer : IDisposable
         var stem = Path.GetFileNameWithoutExtension(name).ToUpperInvariant();
         // These are Windows device names. A file named with one as its stem would address the
         // device, even with an extension.
-        string[] reserved = ["CON", "PRN", "AUX", "NUL", "COM1", "COM2", "COM3", "COM4", "LPT1", "LPT2", "LPT3"];
+        string[] reserved = ["CON", "PRN", "AUX", "NUL", "COM1", "COM2", "COM3", "COM4", "COM5", "COM6", "COM7", "COM8", "COM9",
+            "LPT1", "LPT2", "LPT3", "LPT4", "LPT5", "LPT6", "LPT7", "LPT8", "LPT9"];
         if (name.Length == 0 || name == "." || name == ".." || reserved.Contains(stem))
             throw new InvalidOperationException("שם קובץ לא תקין");
         return name;

@@ -150,6 +150,7 @@ public static class HelperSession
             files.Dispose();
             overlay?.Close();
             pc.close();
+            try { Native.timeEndPeriod(1); } catch { }
             Log.Info("Session ended");
         }
         return 0;

@@ -24,7 +24,8 @@ public sealed class HubSocket : IDisposable
         // The 20 second limit applies only to the connect. The caller's token still cancels it
         // earlier.
         connect.CancelAfter(TimeSpan.FromSeconds(20));
-        await s._ws.ConnectAsync(uri, connect.Token);
+        try { await s._ws.ConnectAsync(uri, connect.Token); }
+        catch { s.Dispose(); throw; }
         return s;
     }
 

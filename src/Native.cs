@@ -15,6 +15,7 @@ public static class Native
     public const uint WM_QUIT = 0x0012, SRCCOPY = 0x00CC0020, DIB_RGB_COLORS = 0;
 
     [DllImport("winmm.dll")] public static extern uint timeBeginPeriod(uint period);
+    [DllImport("winmm.dll")] public static extern uint timeEndPeriod(uint period);
 
     [DllImport("user32.dll")] public static extern bool SetProcessDPIAware();
     [DllImport("user32.dll")] public static extern int GetSystemMetrics(int index);

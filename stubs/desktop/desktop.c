@@ -33,6 +33,7 @@ static void put_utf16(const uint16_t *s, int n) {
 }
 
 uint32_t timeBeginPeriod(uint32_t period) { return 0; }
+uint32_t timeEndPeriod(uint32_t period) { return 0; }
 
 int32_t SetProcessDPIAware(void) { return 1; }
 int32_t GetSystemMetrics(int32_t index) { return index == 0 ? WIDTH : index == 1 ? HEIGHT : 0; }
