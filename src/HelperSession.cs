@@ -34,8 +34,8 @@ public static class HelperSession
         // This operator's name, for the on-screen overlay.
         var supportUser = HubSocket.Str(ready.RootElement, "user") ?? "";
 
-        // Raises the timer resolution to 1 ms, probably so the short waits used for pacing are
-        // accurate. Failure is ignored.
+        // Raises the timer resolution to 1 ms, so the short waits used for pacing are accurate.
+        // Failure is ignored.
         try { Native.timeBeginPeriod(1); } catch { }
 
         var pc = new RTCPeerConnection(new RTCConfiguration { iceServers = IceServers(ready.RootElement) });
